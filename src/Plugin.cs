@@ -35,12 +35,10 @@ namespace IxbeFen.ISV.ManyToManyFetchXml_Plugin
             public IOrganizationService OrganizationService { get; private set; }
         }
 
+        // Each subclass names itself here; matching events needs nothing from the name.
         protected Plugin(Type childClassName)
         {
-            ChildClassName = childClassName;
         }
-
-        protected Type ChildClassName { get; private set; }
 
         /// <summary>
         /// Stage, message name, primary entity name (null for any entity) and the handler to run.

@@ -22,8 +22,7 @@ namespace IxbeFen.ISV.ManyToManyFetchXml_Plugin.Stubs
                 MessageName = messageName,
                 Stage = stage,
                 PrimaryEntityName = "none",
-                UserId = Guid.NewGuid(),
-                Depth = 1
+                UserId = Guid.NewGuid()
             };
             _organizationService = organizationService;
         }
