@@ -106,19 +106,19 @@ namespace IxbeFen.ISV.ManyToManyFetchXml_Plugin
 
                                     // Mirrors how the associated menu labels this side: a custom
                                     // label, the plural collection name, or otherwise the singular
-                                    // display name. UserLocalizedLabel may be null, which would
-                                    // throw here.
+                                    // display name; the logical name where a label has no text in
+                                    // the user's language.
                                     if (mm.Entity1AssociatedMenuConfiguration.Behavior == AssociatedMenuBehavior.UseLabel)
                                     {
-                                        mmr.Entity1DisplayName = mm.Entity1AssociatedMenuConfiguration.Label.UserLocalizedLabel.Label;
+                                        mmr.Entity1DisplayName = mm.Entity1AssociatedMenuConfiguration.Label.UserLocalizedLabel?.Label ?? EntityOnePresent.LogicalName;
                                     }
                                     else if (mm.Entity1AssociatedMenuConfiguration.Behavior == AssociatedMenuBehavior.UseCollectionName)
                                     {
-                                        mmr.Entity1DisplayName = EntityOnePresent.DisplayCollectionName.UserLocalizedLabel.Label;
+                                        mmr.Entity1DisplayName = EntityOnePresent.DisplayCollectionName.UserLocalizedLabel?.Label ?? EntityOnePresent.LogicalName;
                                     }
                                     else
                                     {
-                                        mmr.Entity1DisplayName = EntityOnePresent.DisplayName.UserLocalizedLabel.Label;
+                                        mmr.Entity1DisplayName = EntityOnePresent.DisplayName.UserLocalizedLabel?.Label ?? EntityOnePresent.LogicalName;
                                     }
                                 }
 
@@ -137,15 +137,15 @@ namespace IxbeFen.ISV.ManyToManyFetchXml_Plugin
 
                                     if (mm.Entity2AssociatedMenuConfiguration.Behavior == AssociatedMenuBehavior.UseLabel)
                                     {
-                                        mmr.Entity2DisplayName = mm.Entity2AssociatedMenuConfiguration.Label.UserLocalizedLabel.Label;
+                                        mmr.Entity2DisplayName = mm.Entity2AssociatedMenuConfiguration.Label.UserLocalizedLabel?.Label ?? EntityTwoPresent.LogicalName;
                                     }
                                     else if (mm.Entity2AssociatedMenuConfiguration.Behavior == AssociatedMenuBehavior.UseCollectionName)
                                     {
-                                        mmr.Entity2DisplayName = EntityTwoPresent.DisplayCollectionName.UserLocalizedLabel.Label;
+                                        mmr.Entity2DisplayName = EntityTwoPresent.DisplayCollectionName.UserLocalizedLabel?.Label ?? EntityTwoPresent.LogicalName;
                                     }
                                     else
                                     {
-                                        mmr.Entity2DisplayName = EntityTwoPresent.DisplayName.UserLocalizedLabel.Label;
+                                        mmr.Entity2DisplayName = EntityTwoPresent.DisplayName.UserLocalizedLabel?.Label ?? EntityTwoPresent.LogicalName;
                                     }
                                 }
 
