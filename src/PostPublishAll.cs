@@ -32,13 +32,21 @@ namespace IxbeFen.ISV.ManyToManyFetchXml_Plugin
             if (localContext == null)
                 throw new ArgumentNullException("localContext");
 
-            RetrieveManyToManyRelationship(localContext.OrganizationService);
+            // The platform reuses one instance for many runs, some at once, so the runs take turns
+            // on the cached metadata.
+            lock (_entityMetadataList)
+            {
+                RetrieveManyToManyRelationship(localContext.OrganizationService);
+            }
         }
 
         public void RetrieveManyToManyRelationship(IOrganizationService orgSvc)
         {
             Dictionary<string, ManyToManyRelationship> manyToManyLookup =
                 new Dictionary<string, ManyToManyRelationship>();
+
+            // Labels may have changed since the last run, so each run reads the metadata afresh.
+            _entityMetadataList.Clear();
 
             RetrieveAllEntitiesRequest retrieveAllEntitiesRequest = new RetrieveAllEntitiesRequest()
             {
@@ -249,7 +257,7 @@ namespace IxbeFen.ISV.ManyToManyFetchXml_Plugin
 
         /// <summary>
         /// Caches attribute metadata per entity in a field, so each entity's attributes are fetched
-        /// from the server once per plugin instance, not once per relationship.
+        /// from the server once per run, not once per relationship.
         /// </summary>
         private string GetAttributeDisplayName(Guid entityMetadataId, string attributeLogicalName,
             IOrganizationService orgSvc)
