@@ -179,7 +179,7 @@ namespace IxbeFen.ISV.ManyToManyFetchXml_Plugin
         public XDocument FormFetchXml(
             Dictionary<string, ManyToManyRelationship> metadata)
         {
-            string xmlSchema = string.Format("<root></root>");
+            string xmlSchema = "<root></root>";
 
             XDocument doc = XDocument.Parse(xmlSchema);
 
@@ -284,7 +284,7 @@ namespace IxbeFen.ISV.ManyToManyFetchXml_Plugin
             }
             else
             {
-                em = _entityMetadataList.Where<EntityMetadata>(a => a.MetadataId == entityMetadataId).FirstOrDefault<EntityMetadata>();
+                em = _entityMetadataList.Where(a => a.MetadataId == entityMetadataId).FirstOrDefault();
             }
 
             if (em != null &&
@@ -292,7 +292,7 @@ namespace IxbeFen.ISV.ManyToManyFetchXml_Plugin
             {
                 // If the primary name attribute is not in the list, am is null and the next line
                 // throws. An entity with no primary name falls through the same way.
-                AttributeMetadata am = em.Attributes.Where(a => a.LogicalName == attributeLogicalName).FirstOrDefault<AttributeMetadata>();
+                AttributeMetadata am = em.Attributes.Where(a => a.LogicalName == attributeLogicalName).FirstOrDefault();
 
                 // Falls back to the logical name when no label exists in the user's language.
                 attributeDisplay = am.DisplayName.UserLocalizedLabel != null ? am.DisplayName.UserLocalizedLabel.Label : am.LogicalName;
